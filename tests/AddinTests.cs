@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -127,7 +128,7 @@ public class AddinTests
     public void ExportsWithoutPartTemplateShowTheAddinsMessage()
     {
         SldWorks application = Loaded(Part("no-template"), null);
-        var boxes = Harness.MessageBoxes(() =>
+        List<string> boxes = Harness.MessageBoxes(() =>
         {
             Harness.Click(application, "Export to HTML");
             Harness.Click(application, "Export Animation");

@@ -29,9 +29,10 @@ static class Program
         {
             Type registered = AddinType(args[1]);
             Type attribute = register ? typeof(ComRegisterFunctionAttribute) : typeof(ComUnregisterFunctionAttribute);
-            registered.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
-                .First(method => method.IsDefined(attribute, false)).Invoke(null, new object[] { registered });
-            Console.WriteLine(args[0].Substring(1) + " done for " + registered.FullName + " {" + registered.GUID + "}");
+            MethodInfo function = registered.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
+                .First(method => method.IsDefined(attribute, false));
+            function.Invoke(null, new object[] { registered });
+            Console.WriteLine("Called " + function.Name + "(" + registered.FullName + "), {" + registered.GUID + "}");
             return;
         }
 
@@ -65,7 +66,7 @@ static class Program
         }
         catch (ArgumentException e)
         {
-            Console.WriteLine("DisconnectFromSW: " + e.GetType().Name + ": " + e.Message);
+            Console.WriteLine("DisconnectFromSW: " + e.GetType().Name + ": " + e.Message.Replace(Environment.NewLine, " "));
         }
         Console.WriteLine("After unload: " + commands.Groups.Count + " command groups, icon files " + (icon != null && File.Exists(icon) ? "kept" : "deleted"));
     }
