@@ -119,7 +119,7 @@ public class AddinTests
         string tempCopy = Path.GetTempPath() + copy;
         File.Delete(tempCopy);
 
-        Harness.Click(Loaded(file), "Export to HTML");
+        Loaded(file).RunCommand("Export to HTML");
         Assert.True(File.Exists(tempCopy));
         Harness.WaitForLog(Harness.ConverterLog, "-htmlExport " + tempCopy);
     }
@@ -130,8 +130,8 @@ public class AddinTests
         SldWorks application = Loaded(Part("no-template"), null);
         List<string> boxes = Harness.MessageBoxes(() =>
         {
-            Harness.Click(application, "Export to HTML");
-            Harness.Click(application, "Export Animation");
+            application.RunCommand("Export to HTML");
+            application.RunCommand("Export Animation");
         });
         Assert.Equal(2, boxes.Count);
         Assert.All(boxes, box => Assert.StartsWith("There is no part template available.", box));
@@ -146,7 +146,7 @@ public class AddinTests
         File.WriteAllText(Path.Combine(folder, "anim.sldasm"), "anim-frame.sldprt 1 0 0 0 1 0 0 0 1 0.5 0 0.25 1 0 0 0\nanim-wheel.sldprt 1 0 0 0 1 0 0 0 1 0 0 0 1 0 0 0\n");
         SldWorks application = Loaded(Path.Combine(folder, "anim.sldasm"));
 
-        Assert.Equal(new[] { "Cannot write to file:\nanim-wheel-2" }, Harness.MessageBoxes(() => Harness.Click(application, "Export Animation")));
+        Assert.Equal(new[] { "Cannot write to file:\nanim-wheel-2" }, Harness.MessageBoxes(() => application.RunCommand("Export Animation")));
         string json = Path.GetTempPath() + "ALNONOR_TEMP_JSON.json";
         JObject export = JObject.Parse(File.ReadAllText(json));
         Assert.Equal("anim.sldasm", (string)export["title"]);
@@ -159,7 +159,7 @@ public class AddinTests
 
         // Each export starts with an empty list: once the part is there, nothing is reported again.
         File.WriteAllText(Path.Combine(folder, "anim-wheel.sldprt"), "wheel");
-        Assert.Empty(Harness.MessageBoxes(() => Harness.Click(application, "Export Animation")));
+        Assert.Empty(Harness.MessageBoxes(() => application.RunCommand("Export Animation")));
         Assert.Equal(2, JObject.Parse(File.ReadAllText(json))["components"].Count());
     }
 
@@ -167,7 +167,7 @@ public class AddinTests
     public void ExportAnimationWithoutActiveDocumentFails()
     {
         SldWorks application = Loaded(null);
-        Assert.Equal(new[] { "Export Failed." }, Harness.MessageBoxes(() => Harness.Click(application, "Export Animation")));
+        Assert.Equal(new[] { "Export Failed." }, Harness.MessageBoxes(() => application.RunCommand("Export Animation")));
     }
 
     [Fact]
@@ -177,7 +177,7 @@ public class AddinTests
         SldWorks application = Loaded(Part("menu"));
         foreach (string item in new[] { "HTML Settings", "Register", "About" })
         {
-            Harness.Click(application, item);
+            application.RunCommand(item);
         }
         Harness.WaitForLog(Harness.ConverterLog, "-htmlSettings", "-register", "-about");
     }

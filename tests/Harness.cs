@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using SolidWorks.Interop.sldworks;
 using Xunit;
 
 // The add-in and CGalsaBex share one singleton, the registry and the temp folder.
@@ -69,12 +68,5 @@ static class Harness
         string folder = Path.Combine(Path.GetTempPath(), "welvator-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
-    }
-
-    /// <summary>Calls the add-in's method that the menu item names as its callback, as the host does.</summary>
-    public static void Click(SldWorks application, string menuItem)
-    {
-        string callback = application.CommandManager.Groups.SelectMany(group => group.Items).Single(item => item.Name == menuItem).Callback;
-        application.CallbackObject.GetType().GetMethod(callback).Invoke(application.CallbackObject, null);
     }
 }

@@ -111,6 +111,13 @@ namespace SolidWorks.Interop.sldworks
         {
             return CommandManager;
         }
+
+        /// <summary>A click on a menu item: calls the add-in's method that the item names as its callback.</summary>
+        public void RunCommand(string name)
+        {
+            string callback = CommandManager.Groups.SelectMany(group => group.Items).First(item => item.Name == name).Callback;
+            CallbackObject.GetType().GetMethod(callback).Invoke(CallbackObject, null);
+        }
     }
 
     public interface ICommandManager

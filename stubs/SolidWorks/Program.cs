@@ -55,9 +55,8 @@ static class Program
 
         foreach (string name in args.Skip(2))
         {
-            string callback = commands.Groups.SelectMany(group => group.Items).First(item => item.Name == name).Callback;
-            Console.WriteLine("Menu item \"" + name + "\": " + callback + "()");
-            application.CallbackObject.GetType().GetMethod(callback).Invoke(application.CallbackObject, null);
+            Console.WriteLine("Menu item \"" + name + "\"");
+            application.RunCommand(name);
         }
 
         try
