@@ -119,9 +119,14 @@ public class AddinTests
         string tempCopy = Path.GetTempPath() + copy;
         File.Delete(tempCopy);
 
-        Loaded(file).RunCommand("Export to HTML");
+        SldWorks application = Loaded(file);
+        application.RunCommand("Export to HTML");
         Assert.True(File.Exists(tempCopy));
         Harness.WaitForLog(Harness.ConverterLog, "-htmlExport " + tempCopy);
+
+        // Once the model's file is gone the stand-in cannot save: the earlier copy is not handed on.
+        File.Delete(file);
+        Assert.Equal(new[] { "Export Failed." }, Harness.MessageBoxes(() => application.RunCommand("Export to HTML")));
     }
 
     [Fact]

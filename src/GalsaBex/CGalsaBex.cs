@@ -257,6 +257,7 @@ namespace GalsaBex
             // The stream is not disposed because BitmapImage reads it lazily after EndInit.
             MemoryStream ms = new MemoryStream();
             image.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            ms.Position = 0;
 
             BitmapImage bitmapImage = new BitmapImage();
             bitmapImage.BeginInit();
@@ -325,6 +326,7 @@ namespace GalsaBex
                 if (regKey != null)
                 {
                     Object o = regKey.GetValue(m_registryKeyName);
+                    regKey.Close();
                     if (o != null)
                     {
                         return o.ToString();
@@ -336,6 +338,7 @@ namespace GalsaBex
                 if (regKey != null)
                 {
                     Object o = regKey.GetValue(m_registryKeyName);
+                    regKey.Close();
                     if (o != null)
                     {
                         return o.ToString();
@@ -402,15 +405,17 @@ namespace GalsaBex
                 return false;
             }
         
-            Process run = Process.Start(filename, "-version");
-            run.WaitForExit();
-            if (run.ExitCode == 1)
+            using (Process run = Process.Start(filename, "-version"))
             {
-                return true;
-            }
-            if (run.ExitCode == 0)
-            {
-                return false;
+                run.WaitForExit();
+                if (run.ExitCode == 1)
+                {
+                    return true;
+                }
+                if (run.ExitCode == 0)
+                {
+                    return false;
+                }
             }
             return false;
         }

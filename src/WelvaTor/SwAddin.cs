@@ -393,11 +393,17 @@ namespace WelvaTor
 
                 // Copy mode saves to the temp path without changing the open document's own path
                 // or dirty state; Silent suppresses dialogs.
-                currentDocument.SaveAs3(tempfile,(int)swSaveAsVersion_e.swSaveAsCurrentVersion,(int)(swSaveAsOptions_e.swSaveAsOptions_Silent | swSaveAsOptions_e.swSaveAsOptions_Copy | swSaveAsOptions_e.swSaveAsOptions_AvoidRebuildOnSave));
-                
-                // Launches the converter without waiting, so the temp file must remain in place
-                // after this returns.
-                GalsaBex.CGalsaBex.getInstance().CallExportHTML(tempfile);
+                // A failed save leaves no copy, or a previous export's, so the converter is not started.
+                if (currentDocument.SaveAs3(tempfile,(int)swSaveAsVersion_e.swSaveAsCurrentVersion,(int)(swSaveAsOptions_e.swSaveAsOptions_Silent | swSaveAsOptions_e.swSaveAsOptions_Copy | swSaveAsOptions_e.swSaveAsOptions_AvoidRebuildOnSave)) != 0)
+                {
+                    MessageBox.Show("Export Failed.");
+                }
+                else
+                {
+                    // Launches the converter without waiting, so the temp file must remain in place
+                    // after this returns.
+                    GalsaBex.CGalsaBex.getInstance().CallExportHTML(tempfile);
+                }
                 
             }
             else
