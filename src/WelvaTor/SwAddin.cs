@@ -362,8 +362,8 @@ namespace WelvaTor
         /// </summary>
         public void ExportHTML()
         {
-            string sCircT = iSwApp.GetUserPreferenceStringValue((int)swUserPreferenceStringValue_e.swDefaultTemplatePart);
-            if (sCircT != null && sCircT != "")
+            string partTemplate = iSwApp.GetUserPreferenceStringValue((int)swUserPreferenceStringValue_e.swDefaultTemplatePart);
+            if (partTemplate != null && partTemplate != "")
             {
 
                 ModelDoc2 currentDocument = iSwApp.IActiveDoc2;
@@ -414,8 +414,8 @@ namespace WelvaTor
 
         public void ExportAnimation()
         {
-            string sCircT = iSwApp.GetUserPreferenceStringValue((int)swUserPreferenceStringValue_e.swDefaultTemplatePart);
-            if (sCircT != null && sCircT != "")
+            string partTemplate = iSwApp.GetUserPreferenceStringValue((int)swUserPreferenceStringValue_e.swDefaultTemplatePart);
+            if (partTemplate != null && partTemplate != "")
             {
 
                 string append_file_ext;
