@@ -351,7 +351,7 @@ namespace WelvaTor
         /// <summary>
         /// The returned name has no directory; callers prepend the temp path.
         /// </summary>
-        public string GetTempDir(string baseName, string fileExt)
+        public string GetTempFileName(string baseName, string fileExt)
         {
             return GalsaBex.CGalsaBex.getInstance().GetValidTempFileName(baseName, fileExt);
         }
@@ -387,7 +387,7 @@ namespace WelvaTor
 
                 
                 // The name is fixed, so each export overwrites the previous temp copy.
-                string file = GetTempDir("AlnoNorSldWrks", filext);
+                string file = GetTempFileName("AlnoNorSldWrks", filext);
 
                 string tempfile = System.IO.Path.GetTempPath() + file;
 
@@ -422,7 +422,7 @@ namespace WelvaTor
 
                 append_file_ext = "json";
 
-                string file = GetTempDir("ALNONOR_TEMP_JSON", append_file_ext);
+                string file = GetTempFileName("ALNONOR_TEMP_JSON", append_file_ext);
 
                 string tempFile = "";
                 tempFile = System.IO.Path.GetTempPath() + file;
