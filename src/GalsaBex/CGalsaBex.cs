@@ -383,7 +383,7 @@ namespace GalsaBex
                     return;
                 }
 
-                Process run = Process.Start(filename, param);
+                Process.Start(filename, param);
             }
             catch (Exception)
             {

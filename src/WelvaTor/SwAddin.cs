@@ -418,14 +418,9 @@ namespace WelvaTor
             if (partTemplate != null && partTemplate != "")
             {
 
-                string append_file_ext;
+                string file = GetTempFileName("ALNONOR_TEMP_JSON", "json");
 
-                append_file_ext = "json";
-
-                string file = GetTempFileName("ALNONOR_TEMP_JSON", append_file_ext);
-
-                string tempFile = "";
-                tempFile = System.IO.Path.GetTempPath() + file;
+                string tempFile = System.IO.Path.GetTempPath() + file;
 
                 // The two true flags are passed through to the exporter unchanged; on failure the
                 // converter is not started.
